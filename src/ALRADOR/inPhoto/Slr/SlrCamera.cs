@@ -90,6 +90,7 @@ namespace ALRADOR.inPhoto.Slr {
 
         public void Start() {
             camera.SetPreviewState(true).Wait();
+            PlayingStarted(this, new PlayingStartedEventArgs());
         }
 
         public void Stop() {
