@@ -154,6 +154,7 @@ namespace Tests
                 camera.TurnDial(EDSDK.PropID_WhiteBalance, EDSDK.WhiteBalance_Daylight);
                 Assert.True(changed.Wait(5000));
                 Assert.Equal("Daylight", host.Settings.ModuleSettings["WhiteBalance"]);
+                Assert.Contains("WhiteBalance=Daylight", File.ReadAllLines(new SLRSettingsProvider().FileName));
 
                 host.Settings.ModuleSettings["MeteringMode"] = "Spot";
                 host.Settings.ProfileChangedCallback("second");
@@ -181,7 +182,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Stop_and_a_camera_error_announce_the_disconnect()
+        public void Stop_a_camera_error_and_unplugging_announce_the_disconnect()
         {
             using (var host = new TestHost())
             {
@@ -193,6 +194,10 @@ namespace Tests
                 host.Connect().Fail();
                 host.Next();
                 Assert.Equal("disconnected Camera internal error", host.Next());
+
+                host.Connect().Detach();
+                host.Next();
+                Assert.Equal("disconnected ", host.Next());
             }
         }
 

@@ -71,6 +71,7 @@ namespace Tests
         {
             foreach (var name in new[] { "ImageQuality", "WhiteBalance", "MeteringMode" })
                 Settings.ModuleSettings[name] = "";
+            Settings.ModuleSettings.Save();
             Controller = new ApplicationController(Worker) { MessagingService = this, CameraErrorHandler = this };
             Controller.Connected += name => Told.Add("connected " + name);
             Controller.Disconnected += (expected, error) => Told.Add("disconnected " + error);
