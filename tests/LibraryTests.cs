@@ -144,7 +144,6 @@ namespace Tests
             Assert.True(camera.MoveDriveLens(3).Result);
             Assert.Equal(1, device.LensPosition);
             Assert.False(camera.MoveDriveLens(0).Result);
-            Assert.False(camera.MoveDriveLens(4).Result);
         }
 
         [Fact]

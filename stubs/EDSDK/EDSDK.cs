@@ -70,8 +70,7 @@ namespace EDSDKLib
         public enum EdsSaveTo : uint
         {
             Camera = 1,
-            Host = 2,
-            Both = 3
+            Host = 2
         }
 
         // Value tables

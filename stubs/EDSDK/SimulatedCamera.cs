@@ -157,8 +157,9 @@ namespace EDSDKLib
 
         internal uint OpenSession(bool open)
         {
-            sessionOpen = open;
-            return open ? Reach() : EDSDK.EDS_ERR_OK;
+            uint err = open ? Reach() : EDSDK.EDS_ERR_OK;
+            sessionOpen = open && err == EDSDK.EDS_ERR_OK;
+            return err;
         }
 
         internal uint GetProperty(uint propertyId, out object value)
