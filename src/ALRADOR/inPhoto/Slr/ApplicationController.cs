@@ -234,21 +234,31 @@ namespace ALRADOR.inPhoto.Slr {
 
             camera.Capture().
                 ContinueWith(t => {
-                    // A null result or a focus failure is reported as a capture error.
-                    if (t.IsCompleted) {
+                    // A failed shot, a null result, a focus failure or a failed temp file write
+                    // is reported as a capture error.
+                    if (t.Status == TaskStatus.RanToCompletion) {
                         var res = t.Result;
                         if (res == null || res.FocusFailed) {
                             Log.Warn("Focus failed on shoot");
                             CameraOnCaptureFailed();
                         } else {
                             var filename = IOUtils.TempFileNameForCapture();
-                            // CreateNew throws if the temp file already exists rather than
-                            // overwriting it.
-                            using (var stream = new FileStream(filename, FileMode.CreateNew)) {
-                                stream.Write(res.Data, 0, res.Data.Length);
+                            try {
+                                // CreateNew throws if the temp file already exists rather than
+                                // overwriting it.
+                                using (var stream = new FileStream(filename, FileMode.CreateNew)) {
+                                    stream.Write(res.Data, 0, res.Data.Length);
+                                }
+                            } catch (Exception ex) {
+                                Log.ErrorFormat("Capture file write error: {0}", ex);
+                                CameraOnCaptureFailed();
+                                return;
                             }
                             CameraOnCaptureCompleted(filename, destination);
                         }
+                    } else {
+                        Log.ErrorFormat("Shoot error: {0}", t.Exception);
+                        CameraOnCaptureFailed();
                     }
                 });
             return false;
