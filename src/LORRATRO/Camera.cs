@@ -773,15 +773,16 @@ namespace LORRATRO
                 // create stream
                 SLRException.Check(EDSDK.EdsCreateMemoryStream(0, out stream));
 
-                // download
+                // download; a failed download is cancelled
                 try
                 {
                     SLRException.Check(EDSDK.EdsDownload(dataPtr, info.Size, stream));
 
                 }
-                finally
+                catch (Exception)
                 {
                     EDSDK.EdsDownloadCancel(dataPtr);
+                    throw;
                 }
                 // EdsDownloadComplete tells the camera the transfer is finished.
                 SLRException.Check(EDSDK.EdsDownloadComplete(dataPtr));

@@ -14,6 +14,7 @@ namespace EDSDKLib
         public const uint EDS_ERR_INVALID_PARAMETER = 0x00000060;
         public const uint EDS_ERR_DEVICE_BUSY = 0x00000081;
         public const uint EDS_ERR_TAKE_PICTURE_AF_NG = 0x0000008D;
+        internal const uint EDS_ERR_OPERATION_CANCELLED = 0x00000005;
         internal const uint EDS_ERR_PROPERTIES_UNAVAILABLE = 0x00000050;
         internal const uint EDS_ERR_INVALID_HANDLE = 0x00000061;
         internal const uint EDS_ERR_DEVICE_NOT_FOUND = 0x00000080;
@@ -221,6 +222,7 @@ namespace EDSDKLib
         internal class DirectoryItem
         {
             internal byte[] Data;
+            internal bool Cancelled;
         }
 
         public static uint EdsInitializeSDK()
@@ -419,15 +421,15 @@ namespace EDSDKLib
             });
         }
 
-        // After a finished download there is nothing left to cancel.
+        // A cancelled transfer is aborted and can no longer be completed.
         public static uint EdsDownloadCancel(IntPtr inDirItemRef)
         {
-            return With<DirectoryItem>(inDirItemRef, d => EDS_ERR_OK);
+            return With<DirectoryItem>(inDirItemRef, d => { d.Cancelled = true; return EDS_ERR_OK; });
         }
 
         public static uint EdsDownloadComplete(IntPtr inDirItemRef)
         {
-            return With<DirectoryItem>(inDirItemRef, d => EDS_ERR_OK);
+            return With<DirectoryItem>(inDirItemRef, d => d.Cancelled ? EDS_ERR_OPERATION_CANCELLED : EDS_ERR_OK);
         }
     }
 }
