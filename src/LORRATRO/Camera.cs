@@ -454,13 +454,13 @@ namespace LORRATRO
                 byte[] buff = new byte[length];
                 Marshal.Copy(ptr, buff, 0, (int)length);
 
-                using (var ms = new MemoryStream(buff))
-                {
-                    var img = new Bitmap(ms);
-                    // TryAdd without a timeout fails at once when five frames are already queued,
-                    // so the newest frame is dropped instead of slowing the camera loop.
-                    previewChan.TryAdd(img);
-                }
+                // The bitmap reads from its stream for as long as it lives, so the stream stays
+                // open with it.
+                var img = new Bitmap(new MemoryStream(buff));
+                // TryAdd without a timeout fails at once when five frames are already queued,
+                // so the newest frame is dropped and disposed instead of slowing the camera loop.
+                if (!previewChan.TryAdd(img))
+                    img.Dispose();
             }
             catch (Exception e)
             {
