@@ -132,7 +132,7 @@ namespace Tests
             Assert.True(camera.SetColorTemperature(1000).Result);
             Assert.Equal(2800u, device.Value(EDSDK.PropID_ColorTemperature));
 
-            Assert.InRange(Camera.CorrelatedColorTemperature(255, 255, 255), 2801u, 9999u);
+            Assert.Equal(8890u, Camera.CorrelatedColorTemperature(255, 255, 255));
             Assert.Equal(2800u, Camera.CorrelatedColorTemperature(0, 0, 255));
         }
 

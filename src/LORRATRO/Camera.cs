@@ -1861,7 +1861,7 @@ Tuple.Create("GroupPhoto",EDSDK.AEMode_GroupPhoto),
         {
             double X = -0.14282 * r + 1.54924 * g + -0.95641 * b;
             double Y = -0.32466 * r + 1.57837 * g + -0.73191 * b;
-            double Z = -0.32466 * r + 1.57837 * g + -0.73191 * b;
+            double Z = -0.68202 * r + 0.77073 * g + 0.56332 * b;
             double xe = X / (X + Y + Z);
             double ye = Y / (X + Y + Z);
             double n = (xe - 0.332) / (0.1858 - ye);
