@@ -22,7 +22,7 @@ namespace LORRATRO
 		//   all the other things. Can throw SLRException
 		public static void Init()
 		{
-			EDSDK.EdsInitializeSDK();
+			SLRException.Check(EDSDK.EdsInitializeSDK());
 			initUsbListeners();
 		}
 
