@@ -181,6 +181,10 @@ namespace LORRATRO
 
             InitProps();
 
+            // Property change events are ignored while the properties are first read, and
+            // followed from here on.
+            shootingActive = false;
+
             initDone.SetResult(null);
 
             // Halt is listed first and the internal-error queue last, so a shutdown request is
@@ -2414,9 +2418,8 @@ Tuple.Create("GroupPhoto",EDSDK.AEMode_GroupPhoto),
 
         /// <summary>
         /// Runs on an SDK thread and reloads properties directly from the camera, not through the
-        /// main loop. shootingActive starts true and is cleared only when RunShoot finishes, so
-        /// change events are ignored until the first shot is done. PropertyChanged is raised on
-        /// this SDK thread.
+        /// main loop. shootingActive is true while the properties are first read and while RunShoot
+        /// runs, so change events are ignored then. PropertyChanged is raised on this SDK thread.
         /// </summary>
         uint PropertyEventHandler(uint inEvent, uint inPropertyId, uint inParam, IntPtr inContext)
         {
