@@ -850,10 +850,9 @@ namespace LORRATRO
         }
 
         /// <summary>
-        /// Runs fun up to 5 times. It waits 300 ms after EDS_ERR_DEVICE_BUSY. Other SDK errors are
-        /// retried at once, and non-SDK exceptions pass straight through. If all five attempts
-        /// fail, the last error is replaced by a TimeoutException. The worst busy case waits about
-        /// 1.5 s.
+        /// Runs fun up to 5 times. It waits 300 ms after EDS_ERR_DEVICE_BUSY and tries again. Other
+        /// errors pass straight through. If all five attempts find the camera busy, a
+        /// TimeoutException is thrown. The worst busy case waits about 1.5 s.
         /// </summary>
         void RetryOnBusy(Action fun)
         {
@@ -868,6 +867,10 @@ namespace LORRATRO
                     if (e.Code == EDSDK.EDS_ERR_DEVICE_BUSY)
                     {
                         Thread.Sleep(300);
+                    }
+                    else
+                    {
+                        throw;
                     }
                     continue;
                 }
