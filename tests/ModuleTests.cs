@@ -113,10 +113,13 @@ namespace Tests
         }
 
         [Fact]
-        public void CaptureImage_without_a_camera_returns_true()
+        public void Without_a_camera_CaptureImage_returns_true_and_UpdateAeAf_does_nothing()
         {
             using (var host = new TestHost())
+            {
                 Assert.True(host.Controller.CaptureImage(new Destination { Folder = Path.GetTempPath() }));
+                host.Controller.UpdateAeAf();
+            }
         }
 
         [Fact]

@@ -284,7 +284,7 @@ namespace ALRADOR.inPhoto.Slr {
         }
 
         public override void UpdateAeAf() {
-            camera.Device.UpdateAeAf();
+            camera?.Device.UpdateAeAf();
         }
 
         public string BatteryLevel { get { return "N/A"; } }
