@@ -96,6 +96,7 @@ namespace Tests
             // Known to the library, but not listed by this camera.
             Faults(camera.SetAV("1"));
             Assert.Equal(0x30u, device.Value(EDSDK.PropID_Av));
+            Assert.Equal("5.6", camera.AV);
         }
 
         [Fact]

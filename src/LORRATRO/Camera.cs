@@ -1199,6 +1199,7 @@ namespace LORRATRO
             var t = new TaskCompletionSource<object>();
             var msg = new MainLoopMsg.Invoke { fun = () =>
             {
+                var previous = ImageQuality_val;
                 try
                 {
                     if (!IsKnownValName(DefImageQuality, val))
@@ -1220,6 +1221,7 @@ namespace LORRATRO
                 }
                 catch (Exception e)
                 {
+                    ImageQuality_val = previous;
                     t.SetException(e);
                 }
             }
@@ -1295,6 +1297,7 @@ namespace LORRATRO
             {
                 fun = () =>
                 {
+                    var previous = WhiteBalance_val;
                     try
                     {
                         if (!IsKnownValName(DefWhiteBalance, val))
@@ -1313,6 +1316,7 @@ namespace LORRATRO
                     }
                     catch (Exception e)
                     {
+                        WhiteBalance_val = previous;
                         t.SetException(e);
                     }
                 }
@@ -1381,6 +1385,7 @@ namespace LORRATRO
             {
                 fun = () =>
                 {
+                    var previous = MeteringMode_val;
                     try
                     {
                         if (!IsKnownValName(DefMeteringMode, val))
@@ -1399,6 +1404,7 @@ namespace LORRATRO
                     }
                     catch (Exception e)
                     {
+                        MeteringMode_val = previous;
                         t.SetException(e);
                     }
                 }
@@ -1640,6 +1646,7 @@ Tuple.Create("GroupPhoto",EDSDK.AEMode_GroupPhoto),
             {
                 fun = () =>
                 {
+                    var previous = AV_val;
                     try
                     {
                         if (!IsKnownValName(DefAV, val))
@@ -1658,6 +1665,7 @@ Tuple.Create("GroupPhoto",EDSDK.AEMode_GroupPhoto),
                     }
                     catch (Exception e)
                     {
+                        AV_val = previous;
                         t.SetException(e);
                     }
                 }
@@ -1809,6 +1817,7 @@ Tuple.Create("GroupPhoto",EDSDK.AEMode_GroupPhoto),
             {
                 fun = () =>
                 {
+                    var previous = TV_val;
                     try
                     {
                         if (!IsKnownValName(DefTV, val))
@@ -1827,6 +1836,7 @@ Tuple.Create("GroupPhoto",EDSDK.AEMode_GroupPhoto),
                     }
                     catch (Exception e)
                     {
+                        TV_val = previous;
                         t.SetException(e);
                     }
                 }
@@ -2131,6 +2141,7 @@ Tuple.Create("GroupPhoto",EDSDK.AEMode_GroupPhoto),
             {
                 fun = () =>
                 {
+                    var previous = ExposureCompensation_val;
                     try
                     {
                         if (!IsKnownValName(DefExposureCompensation, val))
@@ -2149,6 +2160,7 @@ Tuple.Create("GroupPhoto",EDSDK.AEMode_GroupPhoto),
                     }
                     catch (Exception e)
                     {
+                        ExposureCompensation_val = previous;
                         t.SetException(e);
                     }
                 }
@@ -2239,6 +2251,7 @@ Tuple.Create("GroupPhoto",EDSDK.AEMode_GroupPhoto),
             {
                 fun = () =>
                 {
+                    var previous = whiteBalanceShiftVal;
                     try
                     {
                         // Out-of-range values fault the task without touching the camera.
@@ -2264,6 +2277,8 @@ Tuple.Create("GroupPhoto",EDSDK.AEMode_GroupPhoto),
                     }
                     catch (Exception e)
                     {
+                        lock (whiteBalanceShiftVal_lock)
+                            whiteBalanceShiftVal = previous;
                         t.SetException(e);
                     }
                 }
@@ -2316,6 +2331,7 @@ Tuple.Create("GroupPhoto",EDSDK.AEMode_GroupPhoto),
             {
                 fun = () =>
                 {
+                    var previous = EvfAFMode_val;
                     try
                     {
                         if (!IsKnownValName(DefEvfAFMode, val))
@@ -2334,6 +2350,7 @@ Tuple.Create("GroupPhoto",EDSDK.AEMode_GroupPhoto),
                     }
                     catch (Exception e)
                     {
+                        EvfAFMode_val = previous;
                         t.SetException(e);
                     }
                 }
