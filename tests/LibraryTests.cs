@@ -125,6 +125,10 @@ namespace Tests
         public void Colour_temperature_is_clamped_and_snapped_to_a_listed_value()
         {
             Open();
+            device.Busy = 5;
+            Assert.False(camera.SetColorTemperature(5230).Result);
+            Assert.Equal("Auto", camera.WhiteBalance);
+
             Assert.True(camera.SetColorTemperature(5230).Result);
             Assert.Equal(5200u, device.Value(EDSDK.PropID_ColorTemperature));
             Assert.Equal("Color temperature", camera.WhiteBalance);

@@ -1936,6 +1936,7 @@ Tuple.Create("GroupPhoto",EDSDK.AEMode_GroupPhoto),
             {
                 fun = () => 
                 {
+                    var previous = WhiteBalance_val;
                     try
                     {
                         // We should set WhiteBalance to custom, because other values ignore color temperature
@@ -1944,6 +1945,7 @@ Tuple.Create("GroupPhoto",EDSDK.AEMode_GroupPhoto),
                         {
                             WhiteBalance_val = DefWhiteBalance_ColorTemperatureName;
                             ApplyWhiteBalance();
+                            previous = WhiteBalance_val;
                         }
 
                         if (colorTemperature < MinColorTemperature)
@@ -1987,6 +1989,7 @@ Tuple.Create("GroupPhoto",EDSDK.AEMode_GroupPhoto),
                     catch (Exception e)
                     {
                         Log(string.Format("SetColorTemperature ({0}) exception: {1}", colorTemperature, e));
+                        WhiteBalance_val = previous;
                         res.SetResult(false);
                     }
                 }
