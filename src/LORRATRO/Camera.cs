@@ -166,7 +166,7 @@ namespace LORRATRO
             UiLock(); // Force UiLock. Otherwise camera can't switch EdsObjectEvent to Host mode
 
             // Save images to host
-            SLRException.Check(EDSDK.EdsSetPropertyData(cameraRef, (uint)EDSDK.PropID_SaveTo, 0, 4, (uint)EDSDK.EdsSaveTo.Host));
+            SLRException.Check(EDSDK.EdsSetPropertyData(cameraRef, EDSDK.PropID_SaveTo, 0, 4, (uint)EDSDK.EdsSaveTo.Host));
                 
             EDSDK.EdsCapacity capacity = new EDSDK.EdsCapacity() 
             { 
@@ -177,7 +177,7 @@ namespace LORRATRO
             SLRException.Check(EDSDK.EdsSetCapacity(cameraRef, capacity));
 
             // Single shooting drive mode
-            SLRException.Check(EDSDK.EdsSetPropertyData(cameraRef, (uint)EDSDK.PropID_DriveMode, 0, 4, 0u));
+            SLRException.Check(EDSDK.EdsSetPropertyData(cameraRef, EDSDK.PropID_DriveMode, 0, 4, 0u));
 
             InitProps();
 
@@ -511,7 +511,7 @@ namespace LORRATRO
             {
                 RetryOnBusy(() =>
                 {
-                    SLRException.Check(EDSDK.EdsSetPropertyData(cameraRef, (uint)EDSDK.PropID_Evf_Mode, 0, 4, 1));
+                    SLRException.Check(EDSDK.EdsSetPropertyData(cameraRef, EDSDK.PropID_Evf_Mode, 0, 4, 1));
                 });
             }
 
@@ -528,7 +528,7 @@ namespace LORRATRO
             // With both flags off, outDevice stays 0, which detaches both the PC and the LCD.
             RetryOnBusy(() =>
             {
-                SLRException.Check(EDSDK.EdsSetPropertyData(cameraRef, (uint)EDSDK.PropID_Evf_OutputDevice, 0, 4, outDevice));
+                SLRException.Check(EDSDK.EdsSetPropertyData(cameraRef, EDSDK.PropID_Evf_OutputDevice, 0, 4, outDevice));
             });
 
             // Note: the same ui-lock is used both for for camera body and camera display
@@ -546,7 +546,7 @@ namespace LORRATRO
             {
                 RetryOnBusy(() =>
                 {
-                    SLRException.Check(EDSDK.EdsSetPropertyData(cameraRef, (uint)EDSDK.PropID_Evf_Mode, 0, 4, 0));
+                    SLRException.Check(EDSDK.EdsSetPropertyData(cameraRef, EDSDK.PropID_Evf_Mode, 0, 4, 0));
                 });
             }
         }
@@ -2450,55 +2450,55 @@ Tuple.Create("GroupPhoto",EDSDK.AEMode_GroupPhoto),
 
             if (inEvent == EDSDK.PropertyEvent_PropertyChanged)
             {
-                if (inPropertyId == (uint)EDSDK.PropID_WhiteBalance)
+                if (inPropertyId == EDSDK.PropID_WhiteBalance)
                 {
                     LoadWhiteBalance();
                     PropertyChanged?.Invoke(inPropertyId);
                 }
 
-                if (inPropertyId == (uint)EDSDK.PropID_ImageQuality)
+                if (inPropertyId == EDSDK.PropID_ImageQuality)
                 {
                     LoadImageQuality();
                     PropertyChanged?.Invoke(inPropertyId);
                 }
 
-                if (inPropertyId == (uint)EDSDK.PropID_MeteringMode)
+                if (inPropertyId == EDSDK.PropID_MeteringMode)
                 {
                     LoadMeteringMode();
                     PropertyChanged?.Invoke(inPropertyId);
                 }
 
-                if (inPropertyId == (uint)EDSDK.PropID_AEMode)
+                if (inPropertyId == EDSDK.PropID_AEMode)
                 {
                     LoadAEMode();
                     PropertyChanged?.Invoke(inPropertyId);
                 }
 
-                if (inPropertyId == (uint)EDSDK.PropID_AFMode)
+                if (inPropertyId == EDSDK.PropID_AFMode)
                 {
                     LoadAFMode();
                     PropertyChanged?.Invoke(inPropertyId);
                 }
 
-                if (inPropertyId == (uint)EDSDK.PropID_Evf_AFMode)
+                if (inPropertyId == EDSDK.PropID_Evf_AFMode)
                 {
                     LoadEvfAFMode();
                     PropertyChanged?.Invoke(inPropertyId);
                 }
 
-                if (inPropertyId == (uint)EDSDK.PropID_Av)
+                if (inPropertyId == EDSDK.PropID_Av)
                 {
                     LoadAV();
                     PropertyChanged?.Invoke(inPropertyId);
                 }
 
-                if (inPropertyId == (uint)EDSDK.PropID_Tv)
+                if (inPropertyId == EDSDK.PropID_Tv)
                 {
                     LoadTV();
                     PropertyChanged?.Invoke(inPropertyId);
                 }
 
-                if (inPropertyId == (uint)EDSDK.PropID_ExposureCompensation)
+                if (inPropertyId == EDSDK.PropID_ExposureCompensation)
                 {
                     LoadExposureCompensation();
                     PropertyChanged?.Invoke(inPropertyId);
@@ -2506,19 +2506,19 @@ Tuple.Create("GroupPhoto",EDSDK.AEMode_GroupPhoto),
             }
             else if (inEvent == EDSDK.PropertyEvent_PropertyDescChanged)
             {
-                if (inPropertyId == (uint)EDSDK.PropID_Av)
+                if (inPropertyId == EDSDK.PropID_Av)
                 {
                     LoadAV();
                     PropertyChanged?.Invoke(inPropertyId);
                 }
 
-                if (inPropertyId == (uint)EDSDK.PropID_Tv)
+                if (inPropertyId == EDSDK.PropID_Tv)
                 {
                     LoadTV();
                     PropertyChanged?.Invoke(inPropertyId);
                 }
 
-                if (inPropertyId == (uint)EDSDK.PropID_ExposureCompensation)
+                if (inPropertyId == EDSDK.PropID_ExposureCompensation)
                 {
                     LoadExposureCompensation();
                     PropertyChanged?.Invoke(inPropertyId);
