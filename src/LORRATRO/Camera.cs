@@ -488,7 +488,7 @@ namespace LORRATRO
         {
             if (code == EDSDK.EDS_ERR_OK)
                 return false;
-            else if (  code == 0x0000A102 /*EDS_ERR_OBJECT_NOTREADY*/ )
+            else if (code == EDSDK.EDS_ERR_OBJECT_NOTREADY)
                 return true;
             else
             {

@@ -18,7 +18,7 @@ namespace EDSDKLib
         internal const uint EDS_ERR_PROPERTIES_UNAVAILABLE = 0x00000050;
         internal const uint EDS_ERR_INVALID_HANDLE = 0x00000061;
         internal const uint EDS_ERR_DEVICE_NOT_FOUND = 0x00000080;
-        internal const uint EDS_ERR_OBJECT_NOTREADY = 0x0000A102;
+        public const uint EDS_ERR_OBJECT_NOTREADY = 0x0000A102;
 
         // Property ids
         public const uint PropID_SaveTo = 0x0000000b;
